@@ -585,7 +585,7 @@ namespace EvvaNo
             try
             {
                 string printer = string.IsNullOrWhiteSpace(printerName) ? new PrinterSettings().PrinterName : printerName;
-                byte[] pulse = Encoding.Latin1.GetBytes(drawerCode);
+                byte[] pulse = Encoding.GetEncoding(28591).GetBytes(drawerCode);
                 return RawPrinterHelper.SendBytesToPrinter(printer, pulse);
             }
             catch (Exception ex)
@@ -822,8 +822,8 @@ namespace EvvaNo
                 }
 
                 // Text first, then an explicit LF so every line is terminated
-                // exactly once. Encoding.Latin1 keeps accented chars and the cent sign as single bytes.
-                job.AddRange(Encoding.Latin1.GetBytes(rawLine));
+                // exactly once. ISO-8859-1 (28591) keeps accented chars and the cent sign as single bytes.
+                job.AddRange(Encoding.GetEncoding(28591).GetBytes(rawLine));
                 job.Add(10);
             }
 
