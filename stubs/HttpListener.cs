@@ -100,7 +100,7 @@ namespace System.Net
         public async Task<HttpListenerWebSocketContext> AcceptWebSocketAsync(string? subProtocol)
         {
             using var sha1 = SHA1.Create();
-            var key = Request.Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC11B85";
+            var key = Request.Headers["Sec-WebSocket-Key"] + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11";
             var accept = Convert.ToBase64String(sha1.ComputeHash(Encoding.ASCII.GetBytes(key)));
             var head = Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
                 "Sec-WebSocket-Accept: " + accept + "\r\n\r\n");
