@@ -148,7 +148,7 @@ namespace EvvaNo
                             var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
                             var socket = wsContext.WebSocket;
                             clients.Add(socket);
-                            await HandleClient(socket);
+                            _ = HandleClient(socket); // not awaited: an open socket must not hold up the next client
                         }
                         // HTTP GET requests
                         else

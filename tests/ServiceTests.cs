@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net.WebSockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,8 +21,10 @@ namespace EvvaNo.Tests
         }
 
         [Fact]
-        public void HttpGetsAnswerStatusInfoMacPrintersAndNotFound()
+        public async Task HttpGetsAnswerStatusInfoMacPrintersAndNotFound()
         {
+            // a page that keeps its WebSocket open must not hold up other clients
+            using var open = Client.Connect();
             var status = Client.Get("/");
             Assert.StartsWith("HTTP/1.1 200", status);
             Assert.Contains("Access-Control-Allow-Origin: *", status);
@@ -33,6 +36,7 @@ namespace EvvaNo.Tests
             var other = Client.Get("/print");
             Assert.StartsWith("HTTP/1.1 404", other);
             Assert.EndsWith("{\"error\":\"Invalid command\"}", other);
+            await open.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         }
 
         [Fact]

@@ -64,7 +64,8 @@ namespace EvvaNo.Tests
         private static SslStream OpenTls()
         {
             // the service's certificate is self-signed
-            var ssl = new SslStream(new TcpClient("localhost", 65500).GetStream(), false, (_, __, ___, ____) => true);
+            var tcp = new TcpClient("localhost", 65500) { ReceiveTimeout = 10000 };
+            var ssl = new SslStream(tcp.GetStream(), false, (_, __, ___, ____) => true);
             ssl.AuthenticateAsClient("localhost");
             return ssl;
         }
@@ -79,9 +80,7 @@ namespace EvvaNo.Tests
             return reader.ReadToEnd();
         }
 
-        // Sends each message on one WebSocket connection and returns the replies; then closes, which frees the
-        // program's accept loop for the next client.
-        public static async Task<string[]> AskAsync(params string[] messages)
+        public static WebSocket Connect()
         {
             var ssl = OpenTls();
             var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost:65500\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
@@ -90,8 +89,13 @@ namespace EvvaNo.Tests
             var head = new StringBuilder();
             while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)ssl.ReadByte());
             if (!head.ToString().Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=")) throw new InvalidOperationException(head.ToString());
+            return WebSocketProtocol.CreateFromStream(ssl, false, null, TimeSpan.FromSeconds(30));
+        }
 
-            using var socket = WebSocketProtocol.CreateFromStream(ssl, false, null, TimeSpan.FromSeconds(30));
+        // Sends each message on one WebSocket connection, returns the replies, and closes.
+        public static async Task<string[]> AskAsync(params string[] messages)
+        {
+            using var socket = Connect();
             var replies = new string[messages.Length];
             var buffer = new byte[65536];
             for (var i = 0; i < messages.Length; i++)
