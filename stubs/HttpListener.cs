@@ -53,8 +53,8 @@ namespace System.Net
 
                 try
                 {
-                    var dir = Path.GetDirectoryName(typeof(HttpListener).Assembly.Location)!;
-                    certificate ??= new X509Certificate2(Path.Combine(dir, "localhost.pfx"), "");
+                    certificate ??= new X509Certificate2(
+                        Path.Combine(Path.GetDirectoryName(typeof(HttpListener).Assembly.Location)!, "localhost.pfx"), "");
                     var ssl = new SslStream(client.GetStream());
                     await ssl.AuthenticateAsServerAsync(certificate);
                     return new HttpListenerContext(client, ssl, await ReadHeadAsync(ssl));
