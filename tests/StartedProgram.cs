@@ -87,7 +87,7 @@ namespace EvvaNo.Tests
                 "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
             ssl.Write(request, 0, request.Length);
             var head = new StringBuilder();
-            while (!head.ToString().EndsWith("\r\n\r\n")) head.Append((char)ssl.ReadByte());
+            for (int b; !head.ToString().EndsWith("\r\n\r\n") && (b = ssl.ReadByte()) >= 0;) head.Append((char)b);
             if (!head.ToString().Contains("Sec-WebSocket-Accept: s3pPLMBiTxaQ9kYGzzhZRbK+xOo=")) throw new InvalidOperationException(head.ToString());
             return WebSocketProtocol.CreateFromStream(ssl, false, null, TimeSpan.FromSeconds(30));
         }
