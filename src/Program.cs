@@ -33,6 +33,10 @@ namespace EvvaNo
             ? $"{v.Major}.{v.Minor}"
             : "2.0";
 
+        // Pages that may use the service: the POS page's origins, space or comma separated; unset lets any page in
+        private static readonly string[] allowedOrigins = (Environment.GetEnvironmentVariable("EVVANO_ALLOWED_ORIGINS") ?? "*")
+            .Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries);
+
         // Raster receipt rendering (WebView2 headless → ESC/POS GS v 0)
         private const int ReceiptDots = 576;     // 72 mm @ 203 dpi
         private const int MarginDots = 24;
@@ -145,10 +149,17 @@ namespace EvvaNo
                         // WebSocket connections
                         if (context.Request.IsWebSocketRequest)
                         {
+                            if (!IsOriginAllowed(context.Request.Headers["Origin"]))
+                            {
+                                context.Response.StatusCode = 403;
+                                context.Response.Close();
+                                continue;
+                            }
                             var wsContext = await context.AcceptWebSocketAsync(subProtocol: null);
                             var socket = wsContext.WebSocket;
                             clients.Add(socket);
-                            _ = HandleClient(socket); // not awaited: an open socket must not hold up the next client
+                            // not awaited: an open socket must not hold up the next client; released however it ends
+                            _ = HandleClient(socket).ContinueWith(_ => { clients.Remove(socket); socket.Dispose(); });
                         }
                         // HTTP GET requests
                         else
@@ -297,11 +308,25 @@ namespace EvvaNo
             }
 
             context.Response.ContentType = "application/json";
-            context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+            var origin = context.Request.Headers["Origin"];
+            if (allowedOrigins.Contains("*"))
+            {
+                context.Response.Headers["Access-Control-Allow-Origin"] = "*";
+            }
+            else if (origin != null && IsOriginAllowed(origin))
+            {
+                // only the allowed pages may read the answer
+                context.Response.Headers["Access-Control-Allow-Origin"] = origin;
+                context.Response.Headers["Vary"] = "Origin";
+            }
             var buffer = Encoding.UTF8.GetBytes(responseString);
             await context.Response.OutputStream.WriteAsync(buffer, 0, buffer.Length);
             context.Response.Close();
         }
+
+        // Browsers send Origin on every WebSocket and cross-origin request; a client without one is no web page
+        private static bool IsOriginAllowed(string? origin) =>
+            origin == null || allowedOrigins.Contains("*") || allowedOrigins.Contains(origin, StringComparer.OrdinalIgnoreCase);
 
         private static async Task SendAsync(WebSocket socket, string message)
         {
@@ -350,7 +375,7 @@ namespace EvvaNo
                 pd.PrintPage += (sender, e) =>
                 {
                     if (e.Graphics == null) return;
-                    var font = new Font("Segoe UI", 10);
+                    using var font = new Font("Segoe UI", 10);
                     e.Graphics.DrawString(printable, font, Brushes.Black, new RectangleF(50, 50, e.MarginBounds.Width, e.MarginBounds.Height));
                 };
 

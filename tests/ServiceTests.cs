@@ -27,7 +27,7 @@ namespace EvvaNo.Tests
             using var open = Client.Connect();
             var status = Client.Get("/");
             Assert.StartsWith("HTTP/1.1 200", status);
-            Assert.Contains("Access-Control-Allow-Origin: *", status);
+            Assert.Contains("Access-Control-Allow-Origin: https://pos.example", status);
             Assert.EndsWith("\r\n\r\n{\"status\":\"EvvaNo is running\",\"version\":\"2.0\"}", status);
             Assert.Contains("{\"app\":\"EvvaNo\",\"version\":\"2.0\",\"mac\":\"", Client.Get("/info"));
             Assert.Matches("\\{\"mac\":\"([0-9A-F]{2}(:[0-9A-F]{2})*)?\"\\}$", Client.Get("/getmac/"));
@@ -36,6 +36,9 @@ namespace EvvaNo.Tests
             var other = Client.Get("/print");
             Assert.StartsWith("HTTP/1.1 404", other);
             Assert.EndsWith("{\"error\":\"Invalid command\"}", other);
+            // another site's page may neither read the answers nor open a socket
+            Assert.DoesNotContain("Access-Control-Allow-Origin", Client.Get("/info", "https://other.example"));
+            Assert.StartsWith("HTTP/1.1 403", Assert.Throws<InvalidOperationException>(() => Client.Connect("https://other.example")).Message);
             await open.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
         }
 

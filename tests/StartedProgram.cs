@@ -26,6 +26,7 @@ namespace EvvaNo.Tests
             Directory.CreateDirectory(Spool);
             var info = new ProcessStartInfo("mono", $"\"{Exe}\"") { UseShellExecute = false };
             info.EnvironmentVariables["EVVANO_SPOOL"] = Spool;
+            info.EnvironmentVariables["EVVANO_ALLOWED_ORIGINS"] = Client.PosPage;
             process = Process.Start(info);
             for (var i = 0; i < 100; i++)
             {
@@ -53,6 +54,8 @@ namespace EvvaNo.Tests
     // A client of the local service, and Program's private members for the tests that call them.
     internal static class Client
     {
+        public const string PosPage = "https://pos.example";
+
         public static readonly Type Program = Assembly.LoadFrom(StartedProgram.Exe).GetType("EvvaNo.Program");
 
         public static object? Call(string method, params object[] args) =>
@@ -71,19 +74,19 @@ namespace EvvaNo.Tests
         }
 
         // The whole response, head and body: the service closes each HTTP connection.
-        public static string Get(string path)
+        public static string Get(string path, string origin = PosPage)
         {
             using var ssl = OpenTls();
-            var request = Encoding.ASCII.GetBytes($"GET {path} HTTP/1.1\r\nHost: localhost:65500\r\n\r\n");
+            var request = Encoding.ASCII.GetBytes($"GET {path} HTTP/1.1\r\nHost: localhost:65500\r\nOrigin: {origin}\r\n\r\n");
             ssl.Write(request, 0, request.Length);
             using var reader = new StreamReader(ssl);
             return reader.ReadToEnd();
         }
 
-        public static WebSocket Connect()
+        public static WebSocket Connect(string origin = PosPage)
         {
             var ssl = OpenTls();
-            var request = Encoding.ASCII.GetBytes("GET / HTTP/1.1\r\nHost: localhost:65500\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
+            var request = Encoding.ASCII.GetBytes($"GET / HTTP/1.1\r\nHost: localhost:65500\r\nOrigin: {origin}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\n" +
                 "Sec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n");
             ssl.Write(request, 0, request.Length);
             var head = new StringBuilder();
