@@ -28,7 +28,7 @@ namespace EvvaNo
         private static readonly List<WebSocket> clients = new();
         private static readonly int wsPort = 65500;
         private static readonly string serverPrefix = $"https://localhost:{wsPort}/";
-        private static readonly System.Text.Json.JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
+        private static readonly JsonSerializerOptions JsonOpts = new() { PropertyNameCaseInsensitive = true };
         private static readonly string AppVersion = typeof(Program).Assembly.GetName().Version is { } v
             ? $"{v.Major}.{v.Minor}"
             : "2.0";
@@ -400,7 +400,7 @@ namespace EvvaNo
             {
                 string printer = string.IsNullOrWhiteSpace(printerName) ? new PrinterSettings().PrinterName : printerName;
 
-                byte[] job = null!;
+                byte[]? job = null;
                 try
                 {
                     job = RenderReceiptRasterAsync(html).GetAwaiter().GetResult();
@@ -447,7 +447,7 @@ namespace EvvaNo
                 renderForm.Show();
                 _ = InitWebViewAsync();
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("Renderer init failed: " + ex.Message);
                 webViewReady?.TrySetResult(false);
@@ -464,7 +464,7 @@ namespace EvvaNo
                 webView.DefaultBackgroundColor = Color.White;
                 webViewReady?.TrySetResult(true);
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Console.WriteLine("WebView2 init failed (falling back to text receipts): " + ex.Message);
                 webViewReady?.TrySetResult(false);
