@@ -341,14 +341,14 @@ namespace EvvaNo
         {
             try
             {
-                var nic = NetworkInterface.GetAllNetworkInterfaces()
+                var address = NetworkInterface.GetAllNetworkInterfaces()
                     .Where(nic => nic.OperationalStatus == OperationalStatus.Up
                                   && nic.NetworkInterfaceType != NetworkInterfaceType.Loopback)
                     .Select(nic => nic.GetPhysicalAddress())
                     .FirstOrDefault(a => a != null && a.GetAddressBytes().Length > 0);
 
-                if (nic == null) return "";
-                return string.Join(":", nic.GetAddressBytes().Select(b => b.ToString("X2")));
+                if (address == null) return "";
+                return string.Join(":", address.GetAddressBytes().Select(b => b.ToString("X2")));
             }
             catch
             {
