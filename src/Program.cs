@@ -229,8 +229,7 @@ namespace EvvaNo
                         await SendAsync(socket, JsonSerializer.Serialize(GetInfo()));
                         break;
                     case "getprinters":
-                        var printers = PrinterSettings.InstalledPrinters.Cast<string>().ToList();
-                        await SendAsync(socket, JsonSerializer.Serialize(new { printers = printers }));
+                        await SendAsync(socket, JsonSerializer.Serialize(new { printers = PrinterSettings.InstalledPrinters.Cast<string>().ToList() }));
                         break;
                     case "print":
                         if (string.IsNullOrEmpty(command.html))
