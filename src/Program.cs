@@ -195,7 +195,6 @@ namespace EvvaNo
                     if (result.MessageType == WebSocketMessageType.Close)
                     {
                         await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-                        clients.Remove(socket);
                         return;
                     }
                     ms.Write(buffer, 0, result.Count);
